@@ -1,0 +1,5 @@
+using System.Windows.Controls;
+
+namespace CymeNia.UI.Modals;
+
+public partial class MessageView : UserControl { public MessageView() => InitializeComponent(); }

@@ -1,0 +1,16 @@
+using System.Windows.Controls;
+using System.Windows.Threading;
+using CymeNia.Domain;
+
+namespace CymeNia.UI.Pages;
+
+public partial class OnboardingView : UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the XAML; the page logic is elsewhere.
+    /// </summary>
+    public OnboardingView()
+    {
+        InitializeComponent();
+    }
+}

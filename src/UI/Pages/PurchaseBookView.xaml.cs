@@ -1,0 +1,13 @@
+using System.Windows.Controls;
+
+namespace CymeNia.UI.Pages;
+
+// UI.15k — the purchase book page (review item 11): one row per purchase
+// with its supplier, bill, date, line count, amount and payment status.
+public partial class PurchaseBookView : UserControl
+{
+    /// <summary>
+    /// The view holds no logic; its rows, selection and count come from its DataContext.
+    /// </summary>
+    public PurchaseBookView() => InitializeComponent();
+}

@@ -1,0 +1,106 @@
+using CymeNia.Books;
+using CymeNia.Domain;
+using CymeNia.UI.Shell;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+
+namespace CymeNia.UI.Pages;
+
+/// <summary>A report row as the table and the PDF both see it — pre-formatted strings.</summary>
+public sealed record ValueRow(string Name, string Qty, string Value);
+
+/// <summary>Stock valuation: the headline, then the shelf.</summary>
+public sealed partial class StockReportVm : PeriodReportVm
+{
+    [ObservableProperty] private string value = "";
+    [ObservableProperty] private string skus = "";
+    [ObservableProperty] private string received = "";
+    [ObservableProperty] private List<ValueRow> top = [];
+
+    /// <summary>
+    /// Build runs in the constructor so the screen opens filled; the base class re-invokes it when
+    /// the period changes.
+    /// </summary>
+    public StockReportVm(Shell.Shell shell) : base(shell) => Build();
+
+    /// <summary>
+    /// Read on each access, so the date follows the clock rather than the last Build.
+    /// </summary>
+    public string AsOf => "as of " + DateTime.Now.ToString("d MMM yyyy");
+
+    protected override void Build()
+    {
+        var (from, to) = Span;
+        // Stock value and shelf lines carry no period; only the received figure uses the chosen
+        // window.
+        var (total, sku, lines, recv) = Reports.Stock(Books, from, to);
+        Value = Money.Whole(total);
+        Skus = sku.ToString();
+        Received = Money.Whole(recv);
+        Top = lines.Select(l =>
+        {
+            var item = l.Item; var qty = l.Qty;
+            var pk = Packing.Of(item);
+            return new ValueRow(item.Name, pk.Format(qty), Money.Whole(l.Value));
+        }).ToList();
+    }
+
+    [RelayCommand]
+    private void Pdf() => Print.WithDialog(Print.Report(
+        Books, "Stock Report", AsOf,
+        [
+            ("Stock value (at cost)", "₹" + Value),
+            ("Medicines in stock", Skus),
+            ("Stock received " + PeriodLabel, "₹" + Received),
+        ],
+        ["Medicine", "Qty", "Value"], Top.Select(t => new[] { t.Name, t.Qty, "₹" + t.Value })), "Stock Report");
+}
+
+/// <summary>
+/// Party is nullable because a supplier line may carry no party; Open then does nothing for that
+/// row.
+/// </summary>
+public sealed record SpendRow(Party? Party, string Name, string Items, string Due, bool HasDue, string Spend);
+
+/// <summary>Purchases for a window: the headline, then your suppliers.</summary>
+public sealed partial class PurchaseReportVm : PeriodReportVm
+{
+    [ObservableProperty] private string total = "";
+    [ObservableProperty] private string count = "";
+    [ObservableProperty] private string payable = "";
+    [ObservableProperty] private List<SpendRow> top = [];
+
+    public PurchaseReportVm(Shell.Shell shell) : base(shell) => Build();
+
+    protected override void Build()
+    {
+        var (from, to) = Span;
+        var (total, po, due, lines) = Reports.Purchases(Books, from, to);
+        Total = Money.Whole(total);
+        Count = po.ToString();
+        Payable = Money.Whole(due);
+        Top = lines.Select(s => new SpendRow(s.Party, s.Name, s.Items + " items",
+            s.Due > 0 ? "Due ₹" + Money.Whole(s.Due) : "", s.Due > 0, Money.Whole(s.Spend))).ToList();
+    }
+
+    [RelayCommand]
+    private void Open(SpendRow row) { if (row.Party != null) Shell.Open("supplier", row.Party); }
+
+    [RelayCommand]
+    private void Export()
+    {
+        var (from, to) = Span;
+        // The first row is the header, so its column order must match the values added per
+        // purchase below.
+        var rows = new List<object[]> { new object[] { "PO", "Supplier invoice", "Date", "Supplier", "GSTIN", "Taxable", "GST", "Total", "Paid" } };
+        foreach (var p in Books.Purchases.Values.Where(x => Reports.In(x.Date, from, to)).OrderBy(x => x.Date))
+            rows.Add(new object[] { p.No, p.BillNo, p.Date, p.PartyName, Books.Parties.GetValueOrDefault(p.PartyId)?.Gstin, p.Gross - p.Discount, p.Tax, p.Total, p.Paid });
+        SaveCsv("purchase-report", rows);
+    }
+
+    [RelayCommand]
+    private void Pdf() => Print.WithDialog(Print.Report(
+        Books, "Purchase Report", PeriodLabel,
+        [("Total purchases", "₹" + Total), ("Purchase orders", Count), ("Outstanding payable", "₹" + Payable)],
+        ["Supplier", "Items", "Spend"], Top.Select(t => new[] { t.Name, t.Items, "₹" + t.Spend })), "Purchase Report");
+}
