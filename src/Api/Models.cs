@@ -58,6 +58,6 @@ public sealed record Entitlement(
 /// </summary>
 public sealed record SignInResult(
     bool Ok,
-    string Message,
+    string? Message,
     Session? Session,
-    Entitlement? Entitlement);
+    Entitlement? Entitlement = null);

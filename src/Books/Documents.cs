@@ -178,3 +178,81 @@ public sealed class StockSettings : Row
     /// </summary>
     public bool AllowNegative { get; set; }
 }
+
+/// <summary>A sale as billed.</summary>
+public sealed class Invoice : Row
+{
+    public string Id { get; set; } = "";
+    public string No { get; set; } = "";
+    public string Date { get; set; } = "";
+    public string Time { get; set; } = "";
+    public string GodownId { get; set; } = ShopBooks.DefaultStore;
+    public string PartyId { get; set; } = "";
+    public string PartyName { get; set; } = "";
+    public string PartyMobile { get; set; } = "";
+    public List<Line> Lines { get; set; } = [];
+    public double Subtotal { get; set; }
+    public double Tax { get; set; }
+    public double Discount { get; set; }
+    public double DiscountPercent { get; set; }
+    public double Total { get; set; }
+    public string PayMode { get; set; } = "";
+    public double Paid { get; set; }
+    /// <summary>What has come back on sale returns.</summary>
+    public double Returned { get; set; }
+    public bool GstCharged { get; set; }
+    public string DoctorName { get; set; } = "";
+    public string DoctorRegNo { get; set; } = "";
+    public string PatientName { get; set; } = "";
+    public string PatientAge { get; set; } = "";
+    public string RxNo { get; set; } = "";
+    public string UserName { get; set; } = "";
+    public string CreatedAt { get; set; } = "";
+
+    /// <summary>
+    /// What the customer still owes; a return on a paid bill is handed back as money, so it
+    /// leaves no negative due.
+    /// </summary>
+    [JsonIgnore]
+    public double Due => Money.Round(Math.Max(0, Total - Returned - Paid));
+}
+
+/// <summary>Goods coming back on a bill.</summary>
+public sealed class SaleReturn : Row
+{
+    public string No { get; set; } = "";
+    public string Date { get; set; } = "";
+    public string InvoiceId { get; set; } = "";
+    public string InvoiceNo { get; set; } = "";
+    public string GodownId { get; set; } = ShopBooks.DefaultStore;
+    public string PartyId { get; set; } = "";
+    public string PartyName { get; set; } = "";
+    public List<Line> Lines { get; set; } = [];
+    public double Taxable { get; set; }
+    public double Tax { get; set; }
+    public double Total { get; set; }
+    public double Refunded { get; set; }
+    public string RefundMode { get; set; } = "";
+    public string Reason { get; set; } = "";
+    public string UserName { get; set; } = "";
+    public string CreatedAt { get; set; } = "";
+}
+
+/// <summary>One line of the prescription register.</summary>
+public sealed class RxEntry : Row
+{
+    public string Date { get; set; } = "";
+    public string InvoiceNo { get; set; } = "";
+    public string ItemId { get; set; } = "";
+    public string ItemName { get; set; } = "";
+    public string BatchNo { get; set; } = "";
+    public string Schedule { get; set; } = "";
+    public double Qty { get; set; }
+    public string Unit { get; set; } = "";
+    public string DoctorName { get; set; } = "";
+    public string DoctorRegNo { get; set; } = "";
+    public string PatientName { get; set; } = "";
+    public string PatientAge { get; set; } = "";
+    public string RxNo { get; set; } = "";
+    public string GodownId { get; set; } = ShopBooks.DefaultStore;
+}

@@ -104,3 +104,88 @@ public sealed class Line : Row
     public double UnitBase { get; set; } = 1;
     public string Rack { get; set; } = "";
 }
+
+/// <summary>The base of every synced row.</summary>
+public class Row
+{
+}
+
+/// <summary>A customer or a supplier.</summary>
+public sealed class Party : Row
+{
+    public string Id { get; set; } = "";
+    /// <summary>"supplier" or "customer".</summary>
+    public string Type { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string Alias { get; set; } = "";
+    public string Contact { get; set; } = "";
+    public string Mobile { get; set; } = "";
+    public string AltPhone { get; set; } = "";
+    public string Email { get; set; } = "";
+    public bool WalkIn { get; set; }
+    public double Opening { get; set; }
+    /// <summary>"Dr" or "Cr".</summary>
+    public string OpeningType { get; set; } = "";
+    public string Address { get; set; } = "";
+    public string Address2 { get; set; } = "";
+    public string City { get; set; } = "";
+    public string Pin { get; set; } = "";
+    public string State { get; set; } = "";
+    public string StateCode { get; set; } = "";
+    public string GstType { get; set; } = "";
+    public string Gstin { get; set; } = "";
+    public string Pan { get; set; } = "";
+    public string Dl20 { get; set; } = "";
+    public string Dl21 { get; set; } = "";
+    /// <summary>The drug licence's last day, as an ISO date.</summary>
+    public string DlExpiry { get; set; } = "";
+    public string Fssai { get; set; } = "";
+    public int CreditDays { get; set; }
+    public double CreditLimit { get; set; }
+    public string BankName { get; set; } = "";
+    public string AccountNo { get; set; } = "";
+    public string Ifsc { get; set; } = "";
+    public string Upi { get; set; } = "";
+    public string Notes { get; set; } = "";
+    public string CreatedAt { get; set; } = "";
+}
+
+/// <summary>The shop itself, as its bills print it.</summary>
+public sealed class Company : Row
+{
+    public string Name { get; set; } = "";
+    public string Address { get; set; } = "";
+    public string Mobile { get; set; } = "";
+    public string Gstin { get; set; } = "";
+    public string Pan { get; set; } = "";
+    public string Dl20 { get; set; } = "";
+    public string Dl21 { get; set; } = "";
+    public string DlValidTill { get; set; } = "";
+    /// <summary>The logo as base64 PNG.</summary>
+    public string Logo { get; set; } = "";
+    public string StateCode { get; set; } = "";
+    public string OwnerName { get; set; } = "";
+}
+
+/// <summary>A doctor who writes prescriptions.</summary>
+public sealed class Doctor : Row
+{
+    public string Id { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string RegNo { get; set; } = "";
+}
+
+/// <summary>A store of the shop.</summary>
+public sealed class Godown : Row
+{
+    public string Id { get; set; } = "";
+    public string Name { get; set; } = "";
+}
+
+/// <summary>One item's own low-stock line, in packs.</summary>
+public sealed class Threshold
+{
+    public string ItemId { get; set; } = "";
+    public string Name { get; set; } = "";
+    public int Qty { get; set; }
+}

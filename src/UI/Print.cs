@@ -344,7 +344,7 @@ public static class Print
 
     // ---- reports ------------------------------------------------------------
 
-    public static FlowDocument Report(ShopBooks books, string title, string period, IEnumerable<(string, string)> figures, string[]? head, IEnumerable<string[]>? rows)
+    public static FlowDocument Report(ShopBooks books, string title, string period, IEnumerable<(string, string)> figures, string[]? head = null, IEnumerable<string[]>? rows = null)
     {
         // The report has no fixed page size. WithDialog sets the size from the chosen printer.
         var doc = new FlowDocument

@@ -247,7 +247,8 @@ public sealed partial class Shell : ObservableObject
     public void SignIn(User user)
     {
         User = user;
-        Go("billing");
+        // A shop that has not been set up yet opens on its setup, for a login that may do it.
+        Go(!Books.Settings.Onboarded && IsFull ? "onboarding" : "billing");
     }
 
     [RelayCommand]

@@ -1,14 +1,11 @@
 using System.Windows;
 using System.Windows.Controls;
 using CymeNia.Api;
-using CymeNia.App;
 using CymeNia.Books;
-using CymeNia.UI.Controls.Chrome;
-using CymeNia.UI.Controls.Lists;
 
 namespace CymeNia.UI.Modals;
 
 /// <summary>
 /// Mine holds the matching local item beside the Medicine record; Stock is preformatted text.
 /// </summary>
-public sealed record Similar(Medicine Medicine, Item Mine, string Name, string Comp, string Stock);
+public sealed record Similar(Medicine Medicine, Item? Mine, string Name, string Comp, string Stock);

@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using CymeNia.UI.Controls;
 
 namespace CymeNia.UI.Modals;
 

@@ -1,6 +1,5 @@
 using CymeNia.Books;
 using CymeNia.Domain;
-using CymeNia.Store;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 

@@ -1,3 +1,5 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using CymeNia.Api;
 using CymeNia.Domain;
 using CymeNia.UI.Pages;

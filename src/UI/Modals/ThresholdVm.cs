@@ -1,3 +1,5 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using CymeNia.Books;
 
 namespace CymeNia.UI.Modals;

@@ -5,6 +5,14 @@ namespace CymeNia.UI.Pages;
 /// <summary>One customer-search hit (readable from XAML).</summary>
 public sealed record CustomerHit(CymeNia.Books.Party Party, string Name, string Mobile);
 
+/// <summary>One medicine found by the bill's search: a stocked item, or a master entry from the catalogue.</summary>
+public sealed record SearchHit(CymeNia.Books.Item? Item, CymeNia.Api.Medicine? Master, string Name, string Composition,
+    string Price, string Stock, string StockColor, bool Substitute);
+
+/// <summary>One quick-add tile under the bill's search.</summary>
+public sealed record QuickTile(CymeNia.Books.Item Item, string Name, string Composition, string Pack, string Price,
+    string Stock, string StockColor);
+
 /// <summary>A row of the bill's cart, ready for the grid. Each row carries
 /// its OWN schedule state — no alerts.</summary>
 public sealed partial class CartRow : CommunityToolkit.Mvvm.ComponentModel.ObservableObject

@@ -282,8 +282,8 @@ public sealed partial class BillingVm : PageVm, IShortcuts
             // With several batch slices, each slice is priced at its own batch rate and the
             // results are summed. The line total can then differ from Qty × the single rate shown.
             double lineTotal = pieces != null
-                ? pieces.Sum(p => Selling.LineMoney(p.Qty, p.Rate, Discount, row.Line.Item.TaxRate, Books.Settings.Tax).Gross)
-                : Selling.LineMoney(row.Qty, unitRate, Discount, row.Line.Item.TaxRate, Books.Settings.Tax).Gross;
+                ? pieces.Sum(p => Selling.LineMoney(p.Qty, p.Rate, Discount, row.Line.Item.TaxRate, Books.Settings.Tax).Total)
+                : Selling.LineMoney(row.Qty, unitRate, Discount, row.Line.Item.TaxRate, Books.Settings.Tax).Total;
             row.Total = Money.Fmt(lineTotal);
             row.Rate = Money.Fmt(unitRate);
             row.RateLabel = "₹" + Money.Fmt(unitRate) + "/" + packing.Name(unit);
@@ -296,7 +296,7 @@ public sealed partial class BillingVm : PageVm, IShortcuts
             row.OverText = below && !Books.Settings.Stock.AllowNegative ? "Only " + packing.Format(stock) + (packing.PerPack > 1 ? $" (= {Math.Round(stock)} {packing.Base})" : "") + " in stock" : "";
         }
         var t = Selling.Totals(Books, Cart.Select(r => r.Line), Discount, today);
-        Subtotal = Money.Fmt(t.Subtotal); Tax = Money.Fmt(t.Tax); DiscountShown = Money.Fmt(t.Discount); Total = Money.Fmt(t.Total);
+        Subtotal = Money.Fmt(t.Taxable); Tax = Money.Fmt(t.Tax); DiscountShown = Money.Fmt(t.Discount); Total = Money.Fmt(t.Total);
         Words = t.Total > 0 ? Money.Words(t.Total) : "";
         // NextNo is raised here so the header refreshes whenever the bill is recalculated.
         OnPropertyChanged(nameof(IsEmpty)); OnPropertyChanged(nameof(NextNo));

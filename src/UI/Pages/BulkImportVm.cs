@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using CymeNia.Books;
 using CymeNia.Domain;
 using static CymeNia.Domain.ItemImport;
+using Row = CymeNia.Domain.ItemImport.Row;
 using CymeNia.UI.Modals;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

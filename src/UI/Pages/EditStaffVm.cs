@@ -35,7 +35,7 @@ public sealed partial class EditStaffVm : PageVm
         _login = login ?? new StaffLogin(Guid.Empty, "", "", "cashier", "", false, null);
         Name = _login.Name;
         // A role key with no match falls back to the label at index 2 of Roles.
-        Role = StaffFormVm.Roles.FirstOrDefault(r => r.Key == _login.Role).Label
+        Role = StaffFormVm.Roles.FirstOrDefault(r => r.Role == _login.Role).Label
             ?? StaffFormVm.Roles[2].Label;
     }
 
@@ -53,7 +53,7 @@ public sealed partial class EditStaffVm : PageVm
         {
             // First throws if Role matches no label, which the picker's labels from the same list
             // are meant to prevent.
-            await Shell.Cloud.Client.UpdateStaffAsync(_login.Id, Name.Trim(), StaffFormVm.Roles.First(r => r.Label == Role).Key);
+            await Shell.Cloud.Client.UpdateStaffAsync(_login.Id, Name.Trim(), StaffFormVm.Roles.First(r => r.Label == Role).Role);
         }
         catch (ApiException exception)
         {

@@ -1,3 +1,7 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using CymeNia.Books;
+
 namespace CymeNia.UI.Pages;
 
 /// <summary>

@@ -1,3 +1,5 @@
+using System.Windows.Controls;
+
 namespace CymeNia.UI.Pages;
 
 public partial class InventoryView : UserControl

@@ -105,22 +105,22 @@ public sealed partial class ItemMasterVm : PageVm
         var packing = Packing.Of(mine);
 
         return new MasterRow(
-            Api: null,
-            Mine: mine,
-            Name: Catalog.Tidy(mine.Name),
-            Composition: mine.Composition is { Length: > 0 } c ? Catalog.Tidy(c) : "No composition set",
-            Company: mine.Manufacturer is { Length: > 0 } m ? Catalog.Tidy(m) : "—",
-            Packing: mine.Form,
-            Type: sched,
-            TypeColor: otc ? "#1F7A4D" : "#B4551F",
-            TypeBg: otc ? "#E8F3EC" : "#FBF0E4",
-            Hsn: mine.Hsn is { Length: > 0 } h ? h : "3004",
-            Mrp: mine.Mrp > 0 ? Money.Fmt(mine.Mrp) : "—",
-            Qty: packing.Format(qty),
-            QtyColor: qty > 0 ? "#1C1B1A" : "#B3261E",
-            OutOfStock: qty <= 0,
-            InThisStore: true,
-            PackingNote: packing.Text);
+            null,
+            mine,
+            Catalog.Tidy(mine.Name),
+            mine.Composition is { Length: > 0 } c ? Catalog.Tidy(c) : "No composition set",
+            mine.Manufacturer is { Length: > 0 } m ? Catalog.Tidy(m) : "—",
+            mine.Form,
+            sched,
+            otc ? "#1F7A4D" : "#B4551F",
+            otc ? "#E8F3EC" : "#FBF0E4",
+            mine.Hsn is { Length: > 0 } h ? h : "3004",
+            mine.Mrp > 0 ? Money.Fmt(mine.Mrp) : "—",
+            packing.Format(qty),
+            qty > 0 ? "#1C1B1A" : "#B3261E",
+            qty <= 0,
+            true,
+            packing.Text);
     }
 
     /// Narrows the list to every medicine in this store with the same composition as the row.
@@ -161,12 +161,12 @@ public sealed partial class ItemMasterVm : PageVm
 
     [RelayCommand]
     private void AddStock(MasterRow row) =>
-        Shell.ShowModal(MedicineStockVm.ForItem(Shell, row.Mine, allowCreate: false));
+        Shell.ShowModal(MedicineStockVm.ForItem(Shell, row.Mine, false, null));
 
     [RelayCommand] private void Edit(MasterRow row) => Shell.Open("editItem", row.Mine);
     [RelayCommand]
     private void AddNew() =>
-        Shell.ShowModal(MedicineStockVm.ForNew(Shell, Search.Trim(), allowCreate: false));
+        Shell.ShowModal(MedicineStockVm.ForNew(Shell, Search.Trim(), false, null));
 
     partial void OnSearchChanged(string value)
     {

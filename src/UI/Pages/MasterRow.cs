@@ -2,10 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using CymeNia.Books;
-using CymeNia.Printing;
 using CymeNia.Domain;
-using CymeNia.UI.Services;
-using CymeNia.UI.Shell;
 using CymeNia.Api;
 
 namespace CymeNia.UI.Pages;
@@ -14,7 +11,7 @@ namespace CymeNia.UI.Pages;
 /// One catalogue row: Mine is null when the store has no item for this medicine. HasComposition
 /// needs a non-empty composition key and text other than "No composition set".
 /// </summary>
-public sealed record MasterRow(Medicine Master, Item? Mine, string Name, string Composition, string Manufacturer,
+public sealed record MasterRow(Medicine? Master, Item? Mine, string Name, string Composition, string Manufacturer,
     string Form, string Schedule, string ScheduleColor, string ScheduleBg, string Hsn, string Mrp,
     string Stock, string StockColor, bool NoStock, bool InStore, string Packing)
 {

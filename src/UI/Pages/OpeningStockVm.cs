@@ -70,7 +70,7 @@ public sealed partial class OpeningStockVm : PageVm
     {
         var q = Query.Trim();
         var mine = Books.Items.Values.Where(i => Catalog.Matches(i, q)).Take(6)
-            .Select(i => new MedicineHit(i, null, i.Name, i.Composition, i.Manufacturer, "Stock " + Books.StockText(i))).ToList();
+            .Select(i => new MedicineHit(i, null, i.Name, i.Composition, i.Manufacturer, "Stock " + Books.StockText(i), false)).ToList();
         Hits = mine;
         Open = true;
         try

@@ -70,16 +70,16 @@ public sealed partial class PurchaseBookVm : PageVm
         var due = Money.Round(p.Total - p.Paid);
         return new(
             p,
-            Name: p.PartyName,
-            Number: p.No,
-            Bill: p.BillNo,
-            Date: Dates.Short(p.Date),
-            ItemsLine: $"{p.Lines.Select(l => l.ItemId).Distinct().Count()} items · {p.Lines.Count} batches",
-            Amount: Money.Whole(p.Total),
-            StatusText: due > 0 ? "Due ₹" + Money.Whole(due) : "Paid",
-            StatusFg: due > 0 ? "#B3261E" : "#1F7A4D",
-            StatusBg: due > 0 ? "#FBE9E7" : "#E8F3EC",
-            Fresh: fresh);
+            p.PartyName,
+            p.No,
+            p.BillNo,
+            Dates.Short(p.Date),
+            $"{p.Lines.Select(l => l.ItemId).Distinct().Count()} items · {p.Lines.Count} batches",
+            Money.Whole(p.Total),
+            due > 0 ? "Due ₹" + Money.Whole(due) : "Paid",
+            due > 0 ? "#B3261E" : "#1F7A4D",
+            due > 0 ? "#FBE9E7" : "#E8F3EC",
+            fresh);
     }
 
     private void Build()

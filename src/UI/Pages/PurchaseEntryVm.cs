@@ -139,7 +139,7 @@ public sealed partial class PurchaseEntryVm : PageVm, IShortcuts
             // Cloud results already held locally, by master id or by normalised name, are left out
             // so a medicine never shows twice; local hits come first, then at most 14 cloud hits.
             MedMatches = MedMatches.Concat(master.Where(m => !held.Contains(m.Id.ToString()) && !names.Contains(Catalog.Key(m.Name)))
-                .Take(14).Select(m => new MedicineHit(null, m, m.Name, m.Composition, m.Manufacturer, m.Pack, FromMaster: true))).ToList();
+                .Take(14).Select(m => new MedicineHit(null, m, m.Name, m.Composition, m.Manufacturer, m.Pack, Global: true))).ToList();
         }
         finally { MedSearching = false; OnPropertyChanged(nameof(MedNoMatch)); }
     }
@@ -267,10 +267,10 @@ public sealed partial class PurchaseEntryVm : PageVm, IShortcuts
                 batch.CanRemove = group.Batches.Count > 1;
                 // Sync pushes the row's edited text into its Input before the amount is worked out
                 // from it.
-                batch.Amount = Money.Fmt(batch.Sync().Money().Total);
+                batch.Amount = Money.Fmt(batch.Sync().Money_().Total);
                 batch.Conv = Conv(packing, batch.Input);
             }
-            group.Total = Money.Fmt(group.Batches.Sum(b => b.Input.Money().Total));
+            group.Total = Money.Fmt(group.Batches.Sum(b => b.Input.Money_().Total));
             var baseQty = group.Batches.Sum(b => Buying.BaseQty(packing, b.Input));
             group.BatchLabel = $"{group.Batches.Count} batch{(group.Batches.Count == 1 ? "" : "es")} · {packing.Format(baseQty)}";
         }
@@ -282,11 +282,11 @@ public sealed partial class PurchaseEntryVm : PageVm, IShortcuts
         // Round-off carries its own sign and the absolute value is formatted, e.g. −0.40 shows as
         // "− ₹0.40".
         RoundOff = (totals.RoundOff < 0 ? "− ₹" : "+ ₹") + Money.Fmt(Math.Abs(totals.RoundOff));
-        Grand = Money.Whole(totals.Grand);
-        GrandWords = totals.Grand > 0 ? Money.Words(totals.Grand) : "";
+        Grand = Money.Whole(totals.RoundedTotal);
+        GrandWords = totals.RoundedTotal > 0 ? Money.Words(totals.RoundedTotal) : "";
         ProductCount = Groups.Count;
         BatchCount = Groups.Sum(g => g.Batches.Count);
-        TotalQty = $"{totals.Pieces:0.##} pcs";
+        TotalQty = $"{totals.BaseQty:0.##} pcs";
         TotalFree = totals.Free.ToString("0.##");
         OnPropertyChanged(nameof(NoGroups));
     }

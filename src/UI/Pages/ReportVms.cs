@@ -1,6 +1,5 @@
 using CymeNia.Books;
 using CymeNia.Domain;
-using CymeNia.UI.Shell;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
@@ -21,7 +20,7 @@ public sealed partial class StockReportVm : PeriodReportVm
     /// Build runs in the constructor so the screen opens filled; the base class re-invokes it when
     /// the period changes.
     /// </summary>
-    public StockReportVm(Shell.Shell shell) : base(shell) => Build();
+    public StockReportVm(Shell shell) : base(shell) => Build();
 
     /// <summary>
     /// Read on each access, so the date follows the clock rather than the last Build.
@@ -70,7 +69,7 @@ public sealed partial class PurchaseReportVm : PeriodReportVm
     [ObservableProperty] private string payable = "";
     [ObservableProperty] private List<SpendRow> top = [];
 
-    public PurchaseReportVm(Shell.Shell shell) : base(shell) => Build();
+    public PurchaseReportVm(Shell shell) : base(shell) => Build();
 
     protected override void Build()
     {
@@ -104,3 +103,64 @@ public sealed partial class PurchaseReportVm : PeriodReportVm
         [("Total purchases", "₹" + Total), ("Purchase orders", Count), ("Outstanding payable", "₹" + Payable)],
         ["Supplier", "Items", "Spend"], Top.Select(t => new[] { t.Name, t.Items, "₹" + t.Spend })), "Purchase Report");
 }
+
+/// <summary>GST for a window: what is owed, split CGST / SGST / IGST, and the slabs it falls in.</summary>
+public sealed partial class GstReportVm : PeriodReportVm
+{
+    [ObservableProperty] private string total = "";
+    [ObservableProperty] private string cgst = "";
+    [ObservableProperty] private string sgst = "";
+    [ObservableProperty] private string igst = "";
+    [ObservableProperty] private string bills = "";
+    [ObservableProperty] private IReadOnlyList<Reports.Slab> slabs = [];
+
+    public GstReportVm(Shell shell) : base(shell) => Build();
+
+    protected override void Build()
+    {
+        var (from, to) = Span;
+        var gst = Reports.GstOn(Books, from, to);
+        Total = Money.Fmt(gst.Total);
+        Cgst = Money.Fmt(gst.Cgst);
+        Sgst = Money.Fmt(gst.Sgst);
+        Igst = Money.Fmt(gst.Igst);
+        Bills = gst.Bills.ToString();
+        Slabs = gst.Slabs;
+    }
+
+    [RelayCommand]
+    private void Export() => SaveCsv("gst-report",
+        new[] { new object?[] { "GST %", "Taxable", "GST" } }
+            .Concat(Slabs.Select(s => new object?[] { s.Rate, s.Taxable, s.Tax })));
+
+    [RelayCommand]
+    private void Pdf() => Print.WithDialog(Print.Report(
+        Books, "GST Report", PeriodLabel,
+        [("Total GST", "₹" + Total), ("CGST", "₹" + Cgst), ("SGST", "₹" + Sgst), ("IGST", "₹" + Igst), ("Bills", Bills)],
+        ["GST %", "Taxable", "GST"], Slabs.Select(s => new[] { s.Rate.ToString("0.##"), "₹" + Money.Fmt(s.Taxable), "₹" + Money.Fmt(s.Tax) })), "GST Report");
+}
+
+/// <summary>The prescription register for a window: every scheduled line sold, with its doctor and patient.</summary>
+public sealed partial class RegisterVm : PeriodReportVm
+{
+    [ObservableProperty] private List<RegisterRow> rows = [];
+
+    public RegisterVm(Shell shell) : base(shell) => Build();
+
+    protected override void Build()
+    {
+        var (from, to) = Span;
+        Rows = Books.Register.Values.Where(e => Reports.In(e.Date, from, to)).OrderBy(e => e.Date, StringComparer.Ordinal)
+            .Select(e => new RegisterRow(Dates.Short(e.Date), e.InvoiceNo, e.ItemName, e.BatchNo, e.Schedule,
+                $"{e.Qty:0.##} {e.Unit}".Trim(), e.DoctorName + (e.DoctorRegNo.Length > 0 ? $" ({e.DoctorRegNo})" : ""),
+                e.PatientName + (e.PatientAge.Length > 0 ? $", {e.PatientAge}" : ""), e.RxNo)).ToList();
+    }
+
+    [RelayCommand]
+    private void Export() => SaveCsv("prescription-register",
+        new[] { new object?[] { "Date", "Bill", "Medicine", "Batch", "Schedule", "Qty", "Doctor", "Patient", "Rx No" } }
+            .Concat(Rows.Select(r => new object?[] { r.Date, r.Bill, r.Medicine, r.Batch, r.Schedule, r.Qty, r.Doctor, r.Patient, r.RxNo })));
+}
+
+/// <summary>The Reports &amp; GST page: its view opens each report through the shell.</summary>
+public sealed class ReportsVm(Shell shell) : PageVm(shell);

@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using CymeNia.Books;
-using CymeNia.UI.Shared;
 using CymeNia.Domain;
 
 namespace CymeNia.UI.Pages;

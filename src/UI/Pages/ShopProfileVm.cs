@@ -1,6 +1,5 @@
 using System.IO;
 using System.Text.RegularExpressions;
-using CymeNia.UI.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;

@@ -145,20 +145,3 @@ public sealed partial class StaffVm : PageVm
         }
     }
 }
-
-/// <summary>One row of the staff list, with the text and colours it is drawn with.</summary>
-public sealed record StaffRow(
-    StaffLogin Login,
-    string Name,
-    string Initials,
-    string RoleLabel,
-    string Email,
-    string Status,
-    string StatusColor,
-    string StatusBackground,
-    string AvatarBackground,
-    string AvatarForeground,
-    bool IsOwner,
-    bool AwaitingCode,
-    bool CanSwitchOff,
-    bool CanSwitchOn);
