@@ -152,7 +152,7 @@ public partial class MainWindow : Window
         // SystemKey keeps F-keys working when pressed with Alt.
         var key = e.Key == Key.System ? e.SystemKey : e.Key;
         var ctrl = Keyboard.Modifiers.HasFlag(ModifierKeys.Control);
-        var shift = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift);
+        var alt = Keyboard.Modifiers.HasFlag(ModifierKeys.Alt);
 
         // While a modal is open it takes every key: only Escape and ctrl+Enter act, and the page
         // and nav shortcuts below never run.
@@ -175,7 +175,7 @@ public partial class MainWindow : Window
         }
         // The field is committed only after the page has taken the key, so keys the page does not
         // handle go on to the focused control untouched.
-        if (_shell.Page is IShortcuts s && s.Handle(key, ctrl, shift)) { CommitFocused(); e.Handled = true; }
+        if (_shell.Page is IShortcuts s && s.Handle(key, ctrl, alt)) { CommitFocused(); e.Handled = true; }
     }
 
     /// <summary>Flush the field being typed before ctrl+Enter or a page shortcut reads the bound value — otherwise Save uses the old quantity.</summary>

@@ -14,3 +14,21 @@ public class SignInTests
         Assert.Contains("made without its app key", result.Message);
     }
 }
+
+public class PlanTests
+{
+    [Fact]
+    public void The_plan_allows_billing_until_it_ends_and_says_where_it_stands()
+    {
+        Assert.True(Entitlement.Unknown.CanBill);
+        Assert.True(new Entitlement(true, "GracePeriod", null, 3, null).CanBill);
+        Assert.All(new[] { "Expired", "Cancelled", "SignedOut" },
+            status => Assert.False(new Entitlement(false, status, null, null, null).CanBill));
+
+        Assert.Equal("Free trial - 5 days left", new Entitlement(true, "Trialing", null, 5, null).Summary);
+        Assert.Equal("Free trial - ends today", new Entitlement(true, "Trialing", null, 0, null).Summary);
+        Assert.Equal("Active - renews in 1 day", new Entitlement(true, "Active", null, 1, null).Summary);
+        Assert.Equal("Plan ended - please settle the payment", new Entitlement(true, "GracePeriod", null, null, null).Summary);
+        Assert.Equal("Signed in", Entitlement.Unknown.Summary);
+    }
+}

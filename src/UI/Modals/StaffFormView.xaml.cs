@@ -1,3 +1,4 @@
+using System.Windows;
 using System.Windows.Controls;
 
 namespace CymeNia.UI.Modals;
@@ -8,4 +9,10 @@ public partial class StaffFormView : UserControl
     /// The layout is in the XAML; this code only builds it.
     /// </summary>
     public StaffFormView() => InitializeComponent();
+
+    /// <summary>A password box cannot be bound, so its text is handed to the view model as it is typed.</summary>
+    private void OnPassword(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is StaffFormVm vm) vm.Password = ((PasswordBox)sender).Password;
+    }
 }

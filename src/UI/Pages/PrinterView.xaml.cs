@@ -2,13 +2,12 @@ using System.Windows.Controls;
 
 namespace CymeNia.UI.Pages;
 
-// UI.15k — the printer setup screen (review item 6): choose the printer the
-// throughput test runs on and read off a rough pages-a-minute, instead of the
-// owner buying a printer by guesswork.
+// UI.15k — the printer setup screen (review item 6): choose the receipt printer,
+// the paper and what prints, and print a sample receipt on it.
 public partial class PrinterView : UserControl
 {
     /// <summary>
-    /// The view holds no logic; the printer list, timings and test command come from its
+    /// The view holds no logic; the printer list, print settings and test command come from its
     /// DataContext.
     /// </summary>
     public PrinterView() => InitializeComponent();

@@ -3,11 +3,12 @@ using System.Windows.Controls;
 namespace CymeNia.UI.Pages;
 
 // UI.15k — the purchase book page (review item 11): one row per purchase
-// with its supplier, bill, date, line count, amount and payment status.
+// with its supplier, bill, date, line count, amount and payment status, and
+// the suppliers with what is due to each.
 public partial class PurchaseBookView : UserControl
 {
     /// <summary>
-    /// The view holds no logic; its rows, selection and count come from its DataContext.
+    /// The view holds no logic; its bills, suppliers and counts come from its DataContext.
     /// </summary>
     public PurchaseBookView() => InitializeComponent();
 }

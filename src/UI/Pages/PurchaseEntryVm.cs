@@ -73,7 +73,7 @@ public sealed partial class PurchaseEntryVm : PageVm, IShortcuts
 
     [ObservableProperty] private string _billNo = "";
     [ObservableProperty] private DateTime? _billDate = DateTime.Today;
-    [ObservableProperty] private bool _paid;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsPaid), nameof(OnCredit))] private bool _paid;
 
     [RelayCommand]
     private void NewSupplier()
@@ -86,7 +86,7 @@ public sealed partial class PurchaseEntryVm : PageVm, IShortcuts
     [ObservableProperty] private string _medQuery = "";
     [ObservableProperty] private bool _medOpen;
     [ObservableProperty] private List<MedicineHit> _medMatches = [];
-    [ObservableProperty] private bool _medSearching;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(MedNoMatch))] private bool _medSearching;
 
     public bool MedNoMatch => MedMatches.Count == 0 && !MedSearching;
     public bool MedCanCreate => MedQuery.Trim().Length > 0;
