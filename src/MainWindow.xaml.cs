@@ -173,16 +173,21 @@ public partial class MainWindow : Window
             case Key.F3: _shell.Go("inventory"); e.Handled = true; return;
             case Key.F6: _shell.Go("addstock"); e.Handled = true; return;
         }
-        // The field is committed only after the page has taken the key, so keys the page does not
-        // handle go on to the focused control untouched.
-        if (_shell.Page is IShortcuts s && s.Handle(key, ctrl, alt)) { CommitFocused(); e.Handled = true; }
+        // ctrl+Enter saves, so the field being typed is committed before the page reads it, as in the
+        // modal branch. Other keys are committed only after the page has taken them, so keys the page
+        // does not handle go on to the focused control untouched.
+        var save = ctrl && key == Key.Enter;
+        if (save) CommitFocused();
+        if (_shell.Page is IShortcuts s && s.Handle(key, ctrl, alt)) { if (!save) CommitFocused(); e.Handled = true; }
     }
 
     /// <summary>Flush the field being typed before ctrl+Enter or a page shortcut reads the bound value — otherwise Save uses the old quantity.</summary>
     private static void CommitFocused()
     {
-        if (Keyboard.FocusedElement is TextBox t)
-            t.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
+        if (Keyboard.FocusedElement is not TextBox t) return;
+        t.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
+        // A date picker's box is not bound: the picker reads its text when the box loses focus.
+        if (t.TemplatedParent is DatePicker) t.RaiseEvent(new RoutedEventArgs(LostFocusEvent));
     }
 
     /// <summary>

@@ -8,7 +8,7 @@ public partial class BillingView : UserControl
 {
     public BillingView() => InitializeComponent();
 
-    /// <summary>A cart quantity typed into its box is handed to BillingVm.QtyTyped on Enter or when the box loses focus.</summary>
+    /// <summary>A cart quantity typed into its box is handed to BillingVm.QtyTyped on Enter, when the box loses focus, or when the window commits it before ctrl+Enter saves.</summary>
     private void QtyCommit(object sender, RoutedEventArgs e)
     {
         if (e is KeyEventArgs key && key.Key != Key.Enter) return;
