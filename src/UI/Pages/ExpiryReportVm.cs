@@ -77,8 +77,8 @@ public sealed partial class ExpiryReportVm : PageVm
             // A negative delta removes the returned quantity from this store's stock of that
             // batch.
             c.Append("stockMoves", new StockMove { Date = date, ItemId = row.Item.Id, GodownId = Books.Store, BatchNo = row.BatchNo, Expiry = row.Batch.Expiry, Delta = -qty, Cost = row.Batch.Cost, Mrp = row.Batch.Mrp, Reason = "expiry-return", DocId = number, UserName = Shell.UserName });
-            c.Upsert("purchaseReturns", (number, date, "Expiry return", supplier?.Id ?? "", supplier?.Name ?? row.Batch.PartyName, Books.Store, note,
-                new[] { (row.Item.Id, row.Name, row.BatchNo, row.Batch.Expiry, qty, packing.Base, Money.Round(qty * row.Batch.Cost)) }), number);
+            c.Upsert("purchaseReturns", new { No = number, Date = date, Reason = "Expiry return", PartyId = supplier?.Id ?? "", PartyName = supplier?.Name ?? row.Batch.PartyName, GodownId = Books.Store, Note = note,
+                Lines = new[] { new { ItemId = row.Item.Id, row.Name, row.BatchNo, row.Batch.Expiry, Qty = qty, Unit = packing.Base, Amount = Money.Round(qty * row.Batch.Cost) } } }, number);
             return await Shell.SaveAsync(c, $"{packing.Format(qty)} of {row.Name} ({row.BatchNo}) taken off the shelf as expiry return") is not null;
         }));
     }
