@@ -21,7 +21,7 @@ public sealed class Change(string description)
     /// <summary>Replace the whole of a small list.</summary>
     public Change List(string name, IEnumerable<string> values) { _lists[name] = new JsonArray([.. values.Select(v => (JsonNode)JsonValue.Create(v)!)]); return this; }
     /// <summary>Insert or replace a row in a keyed table.</summary>
-    public Change Upsert(string table, object row, string key) { Table(table).Sets[key] = Node(row); return this; }
+    public Change Upsert(string table, object row, string key) { var t = Table(table); t.Removes.Remove(key); t.Sets[key] = Node(row); return this; }
     /// <summary>Remove a row from a keyed table.</summary>
     public Change Delete(string table, string key) { var t = Table(table); t.Sets.Remove(key); t.Removes.Add(key); return this; }
     /// <summary>Add one row to an append-only table.</summary>
@@ -76,7 +76,7 @@ public sealed class Change(string description)
         // name throws here.
         if (!Order.Contains(name) || Appended.Contains(name)) throw new ArgumentException(name + " is not a keyed table.");
         // A keyed table's entry is created on first use; a Delete after an Upsert of the same key
-        // drops the upsert and keeps only the delete.
+        // drops the upsert and keeps only the delete, and an Upsert after a Delete drops the delete.
         return _keyed.TryGetValue(name, out var t) ? t : _keyed[name] = (new(), []);
     }
 

@@ -47,8 +47,9 @@ public sealed class ShopBooks
 
             case "manufacturers" or "categories" or "units" or "racks":
                 // The setup lists: one object per table, the whole list in
-                // `values`.
-                Lists[row.Table] = row.Data.TryGetProperty("values", out var v)
+                // `values`. A deleted list is dropped.
+                if (row.Deleted) { Lists.Remove(row.Table); break; }
+                Lists[row.Table] = row.Data.ValueKind == JsonValueKind.Object && row.Data.TryGetProperty("values", out var v)
                                    && v.ValueKind == JsonValueKind.Array
                     ? [.. v.EnumerateArray()
                          .Where(e => e.ValueKind == JsonValueKind.String)

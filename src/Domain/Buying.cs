@@ -106,6 +106,7 @@ public static class Buying
             // Batch numbers must be unique only within one medicine, ignoring case. The same
             // number under another medicine passes.
             var seenNos = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            if (group.Batches.Count == 0) problems.Add(new Problem($"{group.Item.Name} - add at least one batch row."));
 
             for (int i = 0; i < group.Batches.Count; i++)
             {
@@ -506,7 +507,7 @@ public static class Buying
 
         change.Append("accountMoves", new AccountMove
         {
-            Date = date, AccountId = books.AccountFor(mode), Delta = direction == "in" ? amount : -amount,
+            Date = date, AccountId = books.AccountFor(mode), Delta = direction == "in" ? payment.Amount : -payment.Amount,
             DocId = payment.Id, Note = note, GodownId = books.Store,
         });
 

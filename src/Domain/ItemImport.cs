@@ -163,9 +163,9 @@ public static class ItemImport
             // The casts truncate, so "2.5" counts as 2.
             var per = (int)Money.Num(PerPack);
             var packs = (int)Money.Num(PerBox);
-            // A row counts as sold in strips when the pack says "strip" or more than one piece per
-            // pack is given.
-            var strips = Pack.Contains("strip", StringComparison.OrdinalIgnoreCase) || per > 1;
+            // A row counts as sold in strips when the pack says "strip", more than one piece per
+            // pack is given, or the pack text names several pieces (a blister of 10).
+            var strips = Pack.Contains("strip", StringComparison.OrdinalIgnoreCase) || per > 1 || guessed.PerPack > 1;
             if (!strips)
                 return Domain.Packing.Make(guessed.Pack == "Strip" ? "Unit" : guessed.Pack,
                     null, 1, packs > 0 ? packs : guessed.PerBox, false);

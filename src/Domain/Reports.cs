@@ -33,7 +33,7 @@ public static class Reports
         {
             Period.Today => "Today · " + to.ToString("d MMM yyyy", CultureInfo.InvariantCulture),
             Period.Week => $"This Week · {from:d MMM} – {to:d MMM yyyy}",
-            _ => $"This Month · {from:d} – {to:d MMM yyyy}",
+            _ => $"This Month · {from:%d} – {to:d MMM yyyy}",
         };
     }
 

@@ -24,9 +24,10 @@ public static class Selling
     /// Only when that runs out, and when negative stock is allowed, is whatever is left over taken off one batch: the last batch that has
     /// not expired, or a phantom batch with no batch number when there is none.
     ///
-    /// Returns null when what may be sold is short and negative stock is not allowed.
+    /// Returns null when what may be sold is short and negative stock is not allowed. What earlier lines of the same sale
+    /// took (<paramref name="taken"/>, by batch) is not there to take again.
     /// </remarks>
-    public static List<Pick> Allocate(ShopBooks books, string itemId, double qty, DateOnly today)
+    public static List<Pick> Allocate(ShopBooks books, string itemId, double qty, DateOnly today, Dictionary<Batch, double>? taken = null)
     {
         double need = qty;
         var picks = new List<Pick>();
@@ -35,7 +36,8 @@ public static class Selling
             // FEFO order comes from SellableBatches; the loop stops once the line is covered, so
             // later batches are never touched.
             if (need <= 0) break;
-            var take = Math.Min(need, batch.Qty);
+            var take = Math.Min(need, batch.Qty - (taken?.GetValueOrDefault(batch) ?? 0));
+            if (take <= 0) continue;
             picks.Add(new Pick(batch, take));
             need -= take;
         }
@@ -77,12 +79,12 @@ public static class Selling
     public sealed record Slice(Batch Batch, double BaseQty, double Qty, string Unit, double Rate);
 
     /// <summary>One line of a sale, split by the batches <see cref="Allocate"/> takes it from; null when the stock is short.</summary>
-    public static List<Slice> Slices(ShopBooks books, CartLine line, DateOnly today)
+    public static List<Slice> Slices(ShopBooks books, CartLine line, DateOnly today, Dictionary<Batch, double>? taken = null)
     {
         var packing = line.Packing;
         var unit = line.SoldUnit;
         var factor = packing.Factor(unit);
-        var picks = Allocate(books, line.Item.Id, line.Qty * factor, today);
+        var picks = Allocate(books, line.Item.Id, line.Qty * factor, today, taken);
         if (picks is null) return null;
 
         return picks.Select(p =>
@@ -207,16 +209,18 @@ public static class Selling
                                                 + " is a Schedule H1 medicine - the doctor's name and the patient's name must go on the bill.");
 
         var lines = new List<Line>();
+        // What each batch has given to the lines before, so two lines of one medicine never sell the same stock twice.
+        var taken = new Dictionary<Batch, double>();
         foreach (var item in cart)
         {
             // Lines with zero or negative quantity are skipped; if every line is skipped, the
             // check after the loop refuses the bill.
             if (item.Qty <= 0) continue;
             var packing = item.Packing;
-            var slices = Slices(books, item, today);
+            var slices = Slices(books, item, today, taken);
             if (slices is null)
             {
-                var left = books.SellableStock(item.Item.Id, today);
+                var left = books.SellableStock(item.Item.Id, today) - taken.Where(t => t.Key.ItemId == item.Item.Id).Sum(t => t.Value);
                 throw new InvalidOperationException(left <= 0
                     ? item.Item.Name + " has no stock that may be sold (none left, or only expired batches)."
                     : $"Only {packing.Format(left)} of {item.Item.Name} may be sold, and the bill has {item.Qty:0.##} {packing.Name(item.SoldUnit)}.");
@@ -225,6 +229,7 @@ public static class Selling
             // refused instead of going out free.
             if (slices.Any(s => s.Rate <= 0))
                 throw new InvalidOperationException(item.Item.Name + " has no batch with an MRP yet. Put its MRP in Edit Item, or enter its purchase first.");
+            foreach (var s in slices) taken[s.Batch] = taken.GetValueOrDefault(s.Batch) + s.BaseQty;
 
             for (var i = 0; i < slices.Count; i++)
             {

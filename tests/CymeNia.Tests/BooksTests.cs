@@ -25,6 +25,20 @@ public class BooksTests
     }
 
     [Fact]
+    public void A_row_deleted_then_saved_again_is_only_saved_and_a_pulled_deleted_list_is_dropped()
+    {
+        var para = TestShop.Tablet("PARACETAMOL");
+        var change = new Change("Item").Delete("items", para.Id).Upsert("items", para, para.Id);
+        Assert.Empty(change.Payload()["items"]!["delete"]!.AsArray());
+        Assert.Single(change.Payload()["items"]!["upsert"]!.AsArray());
+
+        var books = new ShopBooks();
+        books.Lists["racks"] = ["A1"];
+        books.Apply(new PullRow("racks", "racks", "", default, true, 2));
+        Assert.False(books.Lists.ContainsKey("racks"));
+    }
+
+    [Fact]
     public async Task An_unreachable_server_leaves_the_books_as_they_were_and_marks_the_cloud_offline()
     {
         var server = await TestShop.StartAsync();

@@ -39,6 +39,7 @@ public class PurchaseTests
         Assert.Equal(["Select or create a supplier.", "Enter the supplier invoice number.", "Add at least one medicine."], Problems(null, " "));
         Assert.Contains("drug licence expired", Assert.Single(Problems(Supplier(TestShop.Day(0)), "K-9", Group(para, Row()))));
         Assert.Equal(["Invoice k-101 from Kolkata Pharma is already in the Purchase Book."], Problems(supplier, "k-101 ", Group(para, Row())));
+        Assert.Equal(["PARACETAMOL - add at least one batch row."], Problems(supplier, "K-9", Group(para)));
     }
 
     [Fact]

@@ -44,6 +44,10 @@ public class SellingTests
         Assert.StartsWith("A credit bill needs the customer", Refusal(para, 1, "credit"));
         Assert.Contains("Schedule H1", Refusal(alprazolam, 1, rx: new Prescription("", "", "Ravi", "", "")));
         Assert.StartsWith("Only 2 Strip of PARACETAMOL may be sold", Refusal(para, 3));
+        // Two lines of one medicine share its stock: the second finds nothing left.
+        var line = new CartLine { Item = cloud.Books.Items[para.Id], Qty = 2 };
+        Assert.StartsWith("PARACETAMOL has no stock", Assert.Throws<InvalidOperationException>(() =>
+            Selling.Build(cloud.Books, [line, line], new Buyer("", "", null), 0, "cash", null!, "Tester", DateTime.Now)).Message);
     }
 
     [Fact]

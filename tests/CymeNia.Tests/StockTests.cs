@@ -96,5 +96,9 @@ public class StockTests
         var saved = Assert.Single(cloud.Books.Items.Values);
         Assert.Equal((name.ToUpperInvariant(), 15, 12.0), (saved.Name, saved.PerPack, saved.TaxRate));
         Assert.Equal(45, cloud.Books.StockOf(saved.Id));
+
+        // A blister of several pieces with no pieces-per-pack column still sells loose.
+        var blister = Assert.Single(ItemImport.Parse(Sheet + "Zincovit,Zinc,,Tablet,,Blister of 15,,,,12,,,,,\n", Dates.Today)).Packing();
+        Assert.Equal((15, true), (blister.PerPack, blister.SellsLoose));
     }
 }

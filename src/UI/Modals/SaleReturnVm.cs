@@ -27,7 +27,7 @@ public sealed partial class ReturnRowVm : ObservableObject
     public string Sold => $"{Line.QtyText} sold · {Left:0.##} can come back";
 
     /// <summary>One unit of what this line cost — for working out what the typed quantity is worth.</summary>
-    public string Rate => Money.Fmt(Line.Amount / Math.Max(1, Line.Qty));
+    public string Rate => Money.Fmt(Line.Amount / Line.Qty);
 }
 
 /// <summary>

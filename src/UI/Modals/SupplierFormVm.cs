@@ -167,7 +167,7 @@ public sealed partial class SupplierFormVm(Shell shell, string name, Action<Part
         var p = new Party
         {
             Id = Catalog.NewId("S"), Type = "supplier", Name = Name.Trim(), Alias = Alias.Trim(), Contact = Contact.Trim(),
-            Mobile = new string(Mobile.Where(char.IsAsciiDigit).ToArray()), AltPhone = AltPhone.Trim(), Email = Email.Trim(),
+            Mobile = new string(Mobile.Where(char.IsAsciiDigit).ToArray())[^10..], AltPhone = AltPhone.Trim(), Email = Email.Trim(),
             Address = Addr1.Trim(), Address2 = Addr2.Trim(), City = City.Trim(), Pin = Pin.Trim(),
             State = State!.Name,
             StateCode = State.Code, GstType = GstType, Gstin = Gstin.Trim(), Pan = Pan.Trim().ToUpperInvariant(),

@@ -133,8 +133,10 @@ public sealed partial class AlertsVm : PageVm
         Shell.Notify($"Removed threshold for {t.Name}", async () =>
         {
             // Undo clones the settings as they are at that moment, so changes made since the
-            // removal are kept and only this threshold is added back.
+            // removal are kept and only this threshold is put back, in place of any set for the
+            // same medicine since, keeping one threshold per medicine.
             var back = ShopBooks.Clone(Books.Settings);
+            back.Alerts.Thresholds.RemoveAll(x => x.ItemId == t.ItemId);
             back.Alerts.Thresholds.Add(t);
             await Shell.SaveAsync(new Change("Alerts").Whole("settings", back), null);
         });

@@ -106,6 +106,8 @@ public sealed partial class BillingVm : PageVm, IShortcuts
         // A barcode match adds directly, no pick step
         var byCode = Books.Items.Values.FirstOrDefault(i => i.Barcode.Length > 0 && i.Barcode == q);
         if (byCode != null) { Add(byCode); Query = ""; return; }
+        // A search still waiting on its pause runs now, so Enter picks from what was typed, not from an earlier query
+        if (_search.IsEnabled) { _search.Stop(); RunSearch(); }
         if (Hits.FirstOrDefault() is { } first) Pick(first);
     }
     [RelayCommand] void CloseSearch() => SearchOpen = false;

@@ -29,7 +29,7 @@ public sealed partial class PrinterVm : PageVm
     public List<string> Printers { get; }
 
     /// <summary>What is wired to the counter, as the label by the combo box.</summary>
-    public string PrinterLine => PrinterName.Length > 0 ? PrinterName : "Windows default printer";
+    public string PrinterLine => PrinterName is { Length: > 0 } ? PrinterName : "Windows default printer";
 
     public bool P58
     {

@@ -82,10 +82,10 @@ public sealed partial class ReceiptVm : PageVm
     public string Due => Money.Fmt(Invoice.Due);
     public bool HasDoctor => Invoice.DoctorName.Length > 0;
     /// <summary>
-    /// Avoids doubling the title when the stored name already starts with "Dr" in any case; for
-    /// example "dr Rao" stays as is and "Rao" becomes "Dr. Rao".
+    /// Avoids doubling the title when the stored name already starts with "Dr." or "Dr " in any
+    /// case; for example "dr Rao" stays as is, and "Rao" and "Drake" become "Dr. Rao" and "Dr. Drake".
     /// </summary>
-    public string Doctor => (Invoice.DoctorName.StartsWith("Dr", StringComparison.OrdinalIgnoreCase) ? "" : "Dr. ")
+    public string Doctor => (Invoice.DoctorName.StartsWith("Dr.", StringComparison.OrdinalIgnoreCase) || Invoice.DoctorName.StartsWith("Dr ", StringComparison.OrdinalIgnoreCase) ? "" : "Dr. ")
                             + Invoice.DoctorName + (Invoice.DoctorRegNo.Length > 0 ? " (" + Invoice.DoctorRegNo + ")" : "")
                             + " · Patient " + Invoice.PatientName
                             + (Invoice.PatientAge.Length > 0 ? ", " + Invoice.PatientAge : "");
