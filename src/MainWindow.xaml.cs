@@ -52,10 +52,10 @@ public partial class MainWindow : Window
             DockPanel.SetDock(icon, Dock.Left);
             content.Children.Add(icon);
 
-            if (item.Modifier.Length > 0)
+            if (item.Shortcut.Length > 0)
             {
                 var badge = new Border { Style = (Style)FindResource("Key") };
-                badge.Child = new TextBlock { Text = item.Modifier };
+                badge.Child = new TextBlock { Text = item.Shortcut };
                 if (item.Badge == "orange") { badge.Background = (Brush)FindResource("Orange"); ((TextBlock)badge.Child).Foreground = Brushes.White; ((TextBlock)badge.Child).FontWeight = FontWeights.Bold; }
                 if (item.Badge == "teal") { badge.Background = (Brush)FindResource("Teal"); ((TextBlock)badge.Child).Foreground = Brushes.White; ((TextBlock)badge.Child).FontWeight = FontWeights.Bold; }
                 // Elements tagged "hide" are the ones SyncNav collapses when the sidebar is
@@ -207,7 +207,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Section heading, page key, label, icon resource, shortcut badge text, badge colour, and who may see it.</summary>
-    private static readonly (string? Section, string Key, string Label, string Icon, string Modifier, string Badge, Func<Shell, bool> Show)[] NavItems =
+    private static readonly (string? Section, string Key, string Label, string Icon, string Shortcut, string Badge, Func<Shell, bool> Show)[] NavItems =
     {
         ("WORKSTATION", "dashboard", "Dashboard", "IcoHome", "F1", "", _ => true),
         (null, "billing", "POS Billing Desk", "IcoBill", "F2", "orange", _ => true),

@@ -178,13 +178,13 @@ public class PharmClient
             // so nothing was saved. Any other failure, a timeout or cancellation included, may
             // have reached the server, so the message sends the user to check the Sale Book rather
             // than bill again.
-            bool internet = exception is HttpRequestException connection
+            bool notConnected = exception is HttpRequestException connection
                 && (connection.HttpRequestError == HttpRequestError.NameResolutionError
                     || connection.HttpRequestError == HttpRequestError.ConnectionError);
             // Both transport failures set the second flag true and the third false, unlike a
             // server refusal, which sets the second false.
             throw new ApiException(
-                internet
+                notConnected
                     ? "Internet not connected - nothing was saved. Billing works only while this computer is online."
                     : "The internet dropped while talking to our server. Check the Sale Book before billing again.",
                 true, false);

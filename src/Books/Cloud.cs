@@ -106,32 +106,32 @@ public sealed class Cloud(PharmClient client, ShopBooks books, string installId)
         // spin this forever.
         for (var guard = 0; guard < 10_000; guard++)
         {
-            PullResult md;
+            PullResult page;
             try
             {
-                md = await Client.PullAsync(since, 2000, ct);
+                page = await Client.PullAsync(since, 2000, ct);
                 Online = true;
                 LastHeard = DateTime.Now;
             }
             catch (ApiException ex) when (ex.Offline) { Online = false; throw; }
 
             // A different epoch means the server's history was rebuilt from scratch; only a full pull can follow it.
-            if (Books.Epoch != 0 && md.Epoch != Books.Epoch && since != 0)
+            if (Books.Epoch != 0 && page.Epoch != Books.Epoch && since != 0)
             {
                 Books.Clear();
-                Books.Epoch = md.Epoch;
+                Books.Epoch = page.Epoch;
                 since = 0;
                 // Restarts from version 0 in the same loop, and the guard counts this pass too.
                 continue;
             }
-            Books.Epoch = md.Epoch;
-            foreach (var row in md.Rows) Books.Apply(row);
-            since = md.Version;
+            Books.Epoch = page.Epoch;
+            foreach (var row in page.Rows) Books.Apply(row);
+            since = page.Version;
             // Version is updated after each page, so a failure part-way resumes from the last page
             // applied.
             Books.Version = since;
             progress?.Report($"{Books.Invoices.Count} bills, {Books.Items.Count} medicines...");
-            if (!md.More) break;
+            if (!page.More) break;
         }
     }
 

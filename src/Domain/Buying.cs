@@ -32,7 +32,7 @@ public sealed class BatchInput
     public string Unit { get; set; } = "pack";
 
     /// <summary>The bill line's gross, discount, taxable, tax and total.</summary>
-    public (double Gross, double Discount, double Taxable, double Tax, double Total) Money_()
+    public (double Gross, double Discount, double Taxable, double Tax, double Total) Amounts()
     {
         // Money.Num parses the text box. For example, qty 10, rate 50, disc 10 and GST 12 give
         // gross 500, discount 50, taxable 450, tax 54 and total 504.
@@ -226,12 +226,12 @@ public static class Buying
 
             foreach (BatchInput row in group.Batches)
             {
-                var (g, d, _, t, th) = row.Money_();
+                var (lineGross, lineDiscount, _, lineTax, lineTotal) = row.Amounts();
 
-                gross += g;
-                discount += d;
-                tax += t;
-                total += th;
+                gross += lineGross;
+                discount += lineDiscount;
+                tax += lineTax;
+                total += lineTotal;
                 // Quantities are summed in base units so rows keyed in different units add up.
                 qty += Money.Num(row.Qty) * packing.Factor(row.Unit);
                 free += Money.Num(row.Free) * packing.Factor(row.Unit);
@@ -276,7 +276,7 @@ public static class Buying
 
             foreach (BatchInput row in group.Batches)
             {
-                var (gross, discount, taxable, tax, total) = row.Money_();
+                var (gross, discount, taxable, tax, total) = row.Amounts();
 
                 double qty = Money.Num(row.Qty);
                 double free = Money.Num(row.Free);
@@ -317,13 +317,13 @@ public static class Buying
 
         // Totals are recomputed from the same groups, so the document header agrees with its
         // lines.
-        var (gross_, discount_, taxTotal, total_, rounded, roundOff, _, _) = Totals(groups);
+        var (billGross, billDiscount, taxTotal, _, rounded, roundOff, _, _) = Totals(groups);
 
         var doc = new Purchase
         {
             Id = purchaseId, No = purchaseId, BillNo = billNo.Trim(), Date = date, GodownId = books.Store,
             PartyId = supplier.Id, PartyName = supplier.Name, Lines = lines,
-            Gross = Money.Round(gross_), Discount = Money.Round(discount_), Tax = Money.Round(taxTotal),
+            Gross = Money.Round(billGross), Discount = Money.Round(billDiscount), Tax = Money.Round(taxTotal),
             RoundOff = Money.Round(roundOff), Total = rounded,
             PayMode = payMode, Paid = payMode == "paid" ? rounded : 0,
             UserName = userName, CreatedAt = Dates.Now,

@@ -76,13 +76,13 @@ public static class ItemImport
         int Col(params string[] names) => head.FindIndex(h => names.Any(n => h.Contains(n)));
         // Headers containing "per" are excluded, so "Pcs per Pack" and "Packs per Box" are not
         // taken as the packing column.
-        int Packing_() => head.FindIndex(h => (h.Contains("pack") || h.Contains("unit")) && !h.Contains("per"));
+        int PackingCol() => head.FindIndex(h => (h.Contains("pack") || h.Contains("unit")) && !h.Contains("per"));
         var name = Col("medicine name", "name");
         var comp = Col("composition", "salt");
         var mfr = Col("manufacturer", "brand", "company");
         var form = Col("drug form", "form", "category");
         var schedule = Col("schedule");
-        var pack = Packing_();
+        var pack = PackingCol();
         var hsn = Col("hsn");
         var perPack = Col("pcs per pack", "per strip", "pieces per");
         var perBox = Col("packs per box", "per box");

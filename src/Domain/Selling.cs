@@ -119,11 +119,11 @@ public static class Selling
                 RateFor(line.Packing, PriceOf(books, line.Item, today), line.SoldUnit))];
             foreach (var s in slices)
             {
-                var (lt, lax, ld, lamt) = LineMoney(s.Qty, s.Rate, discountPercent, line.Item.TaxRate, books.Settings.Tax);
-                taxable += lt;
-                tax += lax;
-                discount += ld;
-                total += lamt;
+                var (lineTaxable, lineTax, lineDiscount, lineTotal) = LineMoney(s.Qty, s.Rate, discountPercent, line.Item.TaxRate, books.Settings.Tax);
+                taxable += lineTaxable;
+                tax += lineTax;
+                discount += lineDiscount;
+                total += lineTotal;
             }
         }
         // Each line is already rounded in LineMoney; the sums are rounded once more so the float
@@ -148,8 +148,8 @@ public static class Selling
         // all the price is taken to include it.
         if (settings is { PriceIncludesGst: false })
         {
-            var lax = afterDiscount * taxRate / 100;
-            return (Money.Round(afterDiscount), Money.Round(lax), Money.Round(discount), Money.Round(afterDiscount + lax));
+            var tax = afterDiscount * taxRate / 100;
+            return (Money.Round(afterDiscount), Money.Round(tax), Money.Round(discount), Money.Round(afterDiscount + tax));
         }
         // With the price counted as including GST, the tax is taken out of what the customer pays;
         // e.g. 112 at 12% gives taxable 100 and tax 12, total still 112.
@@ -317,23 +317,23 @@ public static class Selling
         ShopBooks books, Invoice invoice, IReadOnlyList<(Line line, double back)> back, string refundMode, string reason, string userName)
     {
         var lines = new List<Line>();
-        foreach (var (line, back0) in back.Where(b => b.back > 0))
+        foreach (var (line, qty) in back.Where(b => b.back > 0))
         {
             // What may still come back is the line's quantity less all earlier returns of the same
             // item and batch on this invoice.
             var left = line.Qty - ReturnedOf(books, invoice, line);
-            if (back0 > left + 1e-9)
+            if (qty > left + 1e-9)
                 throw new InvalidOperationException(left <= 0
                     ? $"All of {line.Name} ({line.BatchNo}) on this bill has already come back."
                     : $"Only {$"{left:0.##} {line.Unit}".Trim()} of {line.Name} ({line.BatchNo}) on this bill can still come back.");
             // Money and cost come back in proportion to the quantity; e.g. 3 of 10 returns 30% of
             // the line's taxable, tax, amount and cost.
-            var ratio = back0 / line.Qty;
+            var ratio = qty / line.Qty;
             lines.Add(new Line
             {
                 ItemId = line.ItemId, Name = line.Name, Composition = line.Composition, Pack = line.Pack, Schedule = line.Schedule,
                 Hsn = line.Hsn, BatchNo = line.BatchNo, Expiry = line.Expiry,
-                Qty = back0, Unit = line.Unit, UnitBase = line.UnitBase, Rate = line.Rate, Mrp = line.Mrp, TaxRate = line.TaxRate,
+                Qty = qty, Unit = line.Unit, UnitBase = line.UnitBase, Rate = line.Rate, Mrp = line.Mrp, TaxRate = line.TaxRate,
                 Taxable = Money.Round(line.Taxable * ratio), Tax = Money.Round(line.Tax * ratio),
                 Amount = Money.Round(line.Amount * ratio),
                 Cost = Money.Round(line.Cost * ratio),

@@ -115,10 +115,10 @@ public sealed partial class SupplierFormVm(Shell shell, string name, Action<Part
         if (State == null) fail("State", "State is required");
         Req("Dl20",    Dl20,    "Drug License No. (20B)");
 
-        var movile = new string(Mobile.Where(char.IsAsciiDigit).ToArray());
+        var digits = new string(Mobile.Where(char.IsAsciiDigit).ToArray());
         // Only the last 10 digits are tested, so "+91 98765 43210" passes as "9876543210"; fewer
         // than 10 digits always fails.
-        if (Mobile.Trim().Length > 0 && !Regex.IsMatch(movile.Length >= 10 ? movile[^10..] : movile, @"^[6-9]\d{9}$"))
+        if (Mobile.Trim().Length > 0 && !Regex.IsMatch(digits.Length >= 10 ? digits[^10..] : digits, @"^[6-9]\d{9}$"))
             fail("Mobile", "Mobile must be a valid 10-digit number");
         // PIN is not trimmed, so surrounding spaces fail the six-digit check.
         if (Pin   .Length > 0 && !Regex.IsMatch(Pin,    @"^\d{6}$"))      fail("Pin",   "PIN code must be 6 digits");

@@ -129,11 +129,11 @@ public sealed partial class BulkImportVm : PageVm
         // upserted here, so no item goes into the change twice.
         foreach (var m in made.Values.Where(m => !stock.Any(s => s.item.Id == m.Id)))
         {
-            var col = ShopBooks.Clone(m);
+            var copy = ShopBooks.Clone(m);
             // An empty CreatedAt is stamped with the current time; a non-empty one is kept as it
             // was.
-            if (col.CreatedAt.Length == 0) col.CreatedAt = Dates.Now;
-            change.Upsert("items", col, col.Id);
+            if (copy.CreatedAt.Length == 0) copy.CreatedAt = Dates.Now;
+            change.Upsert("items", copy, copy.Id);
         }
         // Every row with stock goes in this one call at the end, after all masters are resolved,
         // so each batch points at its final item.

@@ -267,10 +267,10 @@ public sealed partial class PurchaseEntryVm : PageVm, IShortcuts
                 batch.CanRemove = group.Batches.Count > 1;
                 // Sync pushes the row's edited text into its Input before the amount is worked out
                 // from it.
-                batch.Amount = Money.Fmt(batch.Sync().Money_().Total);
+                batch.Amount = Money.Fmt(batch.Sync().Amounts().Total);
                 batch.Conv = Conv(packing, batch.Input);
             }
-            group.Total = Money.Fmt(group.Batches.Sum(b => b.Input.Money_().Total));
+            group.Total = Money.Fmt(group.Batches.Sum(b => b.Input.Amounts().Total));
             var baseQty = group.Batches.Sum(b => Buying.BaseQty(packing, b.Input));
             group.BatchLabel = $"{group.Batches.Count} batch{(group.Batches.Count == 1 ? "" : "es")} · {packing.Format(baseQty)}";
         }

@@ -74,11 +74,11 @@ public sealed partial class PurchaseReportVm : PeriodReportVm
     protected override void Build()
     {
         var (from, to) = Span;
-        var (total, po, due, lines) = Reports.Purchases(Books, from, to);
-        Total = Money.Whole(total);
-        Count = po.ToString();
+        var (spend, bills, due, suppliers) = Reports.Purchases(Books, from, to);
+        Total = Money.Whole(spend);
+        Count = bills.ToString();
         Payable = Money.Whole(due);
-        Top = lines.Select(s => new SpendRow(s.Party, s.Name, s.Items + " items",
+        Top = suppliers.Select(s => new SpendRow(s.Party, s.Name, s.Items + " items",
             s.Due > 0 ? "Due ₹" + Money.Whole(s.Due) : "", s.Due > 0, Money.Whole(s.Spend))).ToList();
     }
 
