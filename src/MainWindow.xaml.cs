@@ -97,8 +97,7 @@ public partial class MainWindow : Window
         // Focus goes to the first TextBox in the page that Ui.GetFocusWhen accepts; if there is
         // none, focus stays where it is.
         if (_shell.Page == null) return;
-        var first = Find<TextBox>(PageHost, t => Ui.GetFocusWhen(t));
-        first?.Focus();
+        Find<TextBox>(PageHost, t => Ui.GetFocusWhen(t))?.Focus();
     }
 
     private void SyncNav()
@@ -125,7 +124,7 @@ public partial class MainWindow : Window
                     // again.
                     section.Text = "";
                     section.Height = 1;   // NaN restores the label
-                    section.Background = collapsed ? (Brush)FindResource("SideLine") : Brushes.Transparent;
+                    section.Background = (Brush)FindResource("SideLine");
                 }
                 else
                 {

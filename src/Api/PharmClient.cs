@@ -185,7 +185,7 @@ public class PharmClient
             // server refusal, which sets the second false.
             throw new ApiException(
                 notConnected
-                    ? "Internet not connected - nothing was saved. Billing works only while this computer is online."
+                    ? ApiException.NoInternet
                     : "The internet dropped while talking to our server. Check the Sale Book before billing again.",
                 true, false);
         }

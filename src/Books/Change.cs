@@ -19,7 +19,7 @@ public sealed class Change(string description)
     /// <summary>Replace a whole document (settings, staff).</summary>
     public Change Whole(string name, object value) { _whole[name] = Node(value); return this; }
     /// <summary>Replace the whole of a small list.</summary>
-    public Change List(string name, IEnumerable<string> values) { _lists[name] = new JsonArray([.. values.Select(v => (JsonNode)JsonValue.Create(v)!)]); return this; }
+    public Change List(string name, IEnumerable<string> values) { _lists[name] = new JsonArray([.. values.Select(v => JsonValue.Create(v)!)]); return this; }
     /// <summary>Insert or replace a row in a keyed table.</summary>
     public Change Upsert(string table, object row, string key) { var t = Table(table); t.Removes.Remove(key); t.Sets[key] = Node(row); return this; }
     /// <summary>Remove a row from a keyed table.</summary>
@@ -63,7 +63,7 @@ public sealed class Change(string description)
             if (_whole.TryGetValue(name, out var whole)) { o[name] = whole.DeepClone(); continue; }
             if (_lists.TryGetValue(name, out var list)) { o[name] = list.DeepClone(); continue; }
             if (_keyed.TryGetValue(name, out var t))
-                o[name] = new JsonObject { ["upsert"] = new JsonArray([.. t.Sets.Values.Select(v => (JsonNode)v.DeepClone())]), ["delete"] = new JsonArray([.. t.Removes.Select(k => (JsonNode)JsonValue.Create(k)!)]) };
+                o[name] = new JsonObject { ["upsert"] = new JsonArray([.. t.Sets.Values.Select(v => v.DeepClone())]), ["delete"] = new JsonArray([.. t.Removes.Select(k => JsonValue.Create(k)!)]) };
             else if (_appended.TryGetValue(name, out var rows))
                 o[name] = rows.DeepClone();
         }

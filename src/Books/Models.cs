@@ -39,7 +39,7 @@ public sealed class Item : Row
 public sealed class Batch : Row
 {
     public string ItemId { get; set; } = "";
-    public string GodownId { get; set; } = "MAIN";
+    public string GodownId { get; set; } = ShopBooks.DefaultStore;
     public string BatchNo { get; set; } = "";
     public string Expiry { get; set; } = "";
     public string Mfg { get; set; } = "";
@@ -57,7 +57,7 @@ public sealed class Batch : Row
     /// "I1|MAIN|B22".
     /// </summary>
     [JsonIgnore]
-    public string Key => ItemId + "|" + (GodownId.Length > 0 ? GodownId : "MAIN") + "|" + BatchNo;
+    public string Key => ItemId + "|" + (GodownId.Length > 0 ? GodownId : ShopBooks.DefaultStore) + "|" + BatchNo;
 
     /// <summary>MRP for printing and value; effective selling rate for billing.</summary>
     [JsonIgnore]

@@ -92,7 +92,7 @@ public sealed partial class Shell : ObservableObject
     {
         await Cloud.RefreshAsync();
         Notify(Cloud.Online ? "Connected to the server."
-            : "Internet not connected - nothing was saved. Billing works only while this computer is online.");
+            : ApiException.NoInternet);
     }
 
     /// <summary>The numbers on the shop's warning box.</summary>
@@ -178,12 +178,12 @@ public sealed partial class Shell : ObservableObject
             await Cloud.LoadAsync(progress);
 
             // A refused registration changes nothing: the shop opens on what it already has.
-            try { await Cloud.Client.RegisterAsync(Cloud.InstallId, Session.BranchId is { Length: > 0 } b ? b : "MAIN"); }
+            try { await Cloud.Client.RegisterAsync(Cloud.InstallId, Session.BranchId is { Length: > 0 } b ? b : ShopBooks.DefaultStore); }
             catch (ApiException) { }
 
             // An empty or missing branch id counts as "MAIN", the same value registration used
             // just above.
-            Books.Store = Session.BranchId is { Length: > 0 } branch ? branch : "MAIN";
+            Books.Store = Session.BranchId is { Length: > 0 } branch ? branch : ShopBooks.DefaultStore;
 
             State = ShellState.Ready;
             _refresh.Start();
@@ -458,7 +458,7 @@ public sealed partial class Shell : ObservableObject
     /// returns to another message.
     /// </summary>
     public void ShowMessage(string title, string text) => Modal =
-        new MessageVm(this, title, text, Modal as ModalVm is { } back and not MessageVm ? back : null);
+        new MessageVm(this, title, text, Modal is ModalVm back and not MessageVm ? back : null);
 
     /// <summary>Asks a yes-or-no question and says whether the answer was yes.</summary>
     public Func<string, bool> Confirm { get; set; } = message =>

@@ -414,7 +414,7 @@ public sealed partial class MedicineStockVm : ModalVm
             if (Name.Trim().Length == 0) { ErrName = true; problems.Add("Medicine name is required"); }
             if (Comp.Trim().Length == 0) { ErrComp = true; problems.Add("Composition / salt is required"); }
             if (IsStrip && Money.Num(PerPack) < 1) { ErrPerPack = true; problems.Add($"Enter how many {BaseUnit.ToLowerInvariant()}s are in one strip"); }
-            if (Money.Num(PerBox) < 1) { ErrPerBox = true; problems.Add($"Enter how many packs are in one box"); }
+            if (Money.Num(PerBox) < 1) { ErrPerBox = true; problems.Add("Enter how many packs are in one box"); }
             if (Gst.Trim().Length == 0) { ErrGst = true; problems.Add("GST % is required"); }
             else if (!Catalog.GstSlabs.Contains(Money.Num(Gst))) { ErrGst = true; problems.Add("GST must be 0, 5, 12, 18 or 28"); }
             var collide = Books.ItemByName(Name);

@@ -38,7 +38,7 @@ public sealed partial class StaffFormVm : ModalVm
     [ObservableProperty] private string error = "";
 
     /// <summary>The wording for each role the form can give.</summary>
-    public string[] RoleLabels => Enumerable.ToArray(Enumerable.Select(Roles, r => r.Label));
+    public string[] RoleLabels => Roles.Select(r => r.Label).ToArray();
     public static readonly (string Role, string Label)[] Roles = Staff.Givable;
     public bool NotBusy => !Busy;
     public bool AskingDetails => !AskingCode;
@@ -69,9 +69,8 @@ public sealed partial class StaffFormVm : ModalVm
         try
         {
             // This only mails them a code; it counts for nothing until Confirm is pressed.
-            StaffLogin made = await Shell.Cloud.Client.InviteStaffAsync(Name.Trim(), Email.Trim(), Password,
-                Enumerable.First(Roles, r => r.Label == Role).Role);
-            _made = made;
+            _made = await Shell.Cloud.Client.InviteStaffAsync(Name.Trim(), Email.Trim(), Password,
+                Roles.First(r => r.Label == Role).Role);
             // Set only after the invite succeeds, so a failed call stays on the details step.
             AskingCode = true;
         }

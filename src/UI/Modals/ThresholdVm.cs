@@ -7,7 +7,7 @@ namespace CymeNia.UI.Modals;
 /// <summary>A custom alert threshold for one stocked medicine.</summary>
 public sealed partial class ThresholdVm : ModalVm
 {
-    public ThresholdVm(Shell shell) : base(shell) { Items = [.. Enumerable.OrderBy(shell.Books.StockedItems, i => i.Name)]; Qty = shell.Books.Settings.Alerts.LowStock.ToString(); }
+    public ThresholdVm(Shell shell) : base(shell) { Items = [.. shell.Books.StockedItems.OrderBy(i => i.Name)]; Qty = shell.Books.Settings.Alerts.LowStock.ToString(); }
     public List<Item> Items { get; }
     [ObservableProperty] private Item? item;
     [ObservableProperty] private string qty = "";

@@ -85,7 +85,7 @@ public sealed partial class BillingVm : PageVm, IShortcuts
     SearchHit Hit(Item i, bool substitute)
     {
         double stock = Books.SellableStock(i.Id, Dates.Today);
-        return new SearchHit(i, null!, i.Name, i.Composition, Money.Fmt(Selling.PriceOf(Books, i, Dates.Today)),
+        return new SearchHit(i, null, i.Name, i.Composition, Money.Fmt(Selling.PriceOf(Books, i, Dates.Today)),
             stock > 0 ? Packing.Of(i).Format(stock) + " in stock"
                 : Books.Settings.Stock.AllowNegative ? "No stock on the books — bills below zero" : "No stock here — click to add stock",
             stock > 0 ? "#1F7A4D" : "#B3261E", substitute);
@@ -388,7 +388,7 @@ public sealed partial class BillingVm : PageVm, IShortcuts
         if (Cart.Any(r => r.Over)) { Shell.Notify("Some lines are more than the stock available — please reduce qty."); return; }
         if (!Shell.Online)
         {
-            Shell.ShowMessage("No internet", "Internet not connected - nothing was saved. Billing works only while this computer is online.");
+            Shell.ShowMessage("No internet", ApiException.NoInternet);
             return;
         }
         var scheduled = Cart.Where(r => r.Scheduled).Select(r => r.Line.Item).ToList();

@@ -23,7 +23,7 @@ public sealed partial class HelpVm : PageVm
     {
         // Phone is empty, so this early return always runs and the clipboard and wa.me lines below
         // are never reached.
-        if (Phone.Length == 0) { Shell.Notify("No support phone number is published yet — please email support@pharmacy-help.example."); return; }
+        if (Phone.Length == 0) { Shell.Notify($"No support phone number is published yet — please email {Mail}."); return; }
         Clipboard.SetText(Phone);
         Shell.Notify($"{Phone} copied — call us from your phone");
     }
@@ -31,7 +31,7 @@ public sealed partial class HelpVm : PageVm
     [RelayCommand]
     private void WhatsApp()
     {
-        if (Phone.Length == 0) { Shell.Notify("No support WhatsApp number is published yet — please email support@pharmacy-help.example."); return; }
+        if (Phone.Length == 0) { Shell.Notify($"No support WhatsApp number is published yet — please email {Mail}."); return; }
         // wa.me takes digits only, so "+1 (555) 010" becomes "1555010".
         Open("https://wa.me/" + new string(Phone.Where(char.IsAsciiDigit).ToArray()));
     }

@@ -38,9 +38,9 @@ public sealed partial class StockReportVm : PeriodReportVm
         Received = Money.Whole(recv);
         Top = lines.Select(l =>
         {
-            var item = l.Item; var qty = l.Qty;
+            var item = l.Item;
             var pk = Packing.Of(item);
-            return new ValueRow(item.Name, pk.Format(qty), Money.Whole(l.Value));
+            return new ValueRow(item.Name, pk.Format(l.Qty), Money.Whole(l.Value));
         }).ToList();
     }
 
