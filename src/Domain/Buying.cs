@@ -29,7 +29,7 @@ public sealed class BatchInput
 
     public string Rack { get; set; } = "";
 
-    public string Unit { get; set; } = "pack";
+    public string Unit { get; set; } = Packing.PackUnit;
 
     /// <summary>The bill line's gross, discount, taxable, tax and total.</summary>
     public (double Gross, double Discount, double Taxable, double Tax, double Total) Amounts()

@@ -93,7 +93,7 @@ public static class Selling
             // at the loose rate; e.g. factor 10, 25 taken from one batch shows as 25 pcs, not 2.5
             // strips.
             var whole = Math.Abs(p.Qty / factor - Math.Round(p.Qty / factor)) < 1e-9;
-            var sold = whole ? unit : "pcs";
+            var sold = whole ? unit : Packing.Pcs;
             return new Slice(p.Batch, p.Qty, whole ? Math.Round(p.Qty / factor) : p.Qty,
                 sold, RateFor(packing, p.Batch.Price, sold));
         }).ToList();

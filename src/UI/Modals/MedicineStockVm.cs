@@ -183,7 +183,7 @@ public sealed partial class MedicineStockVm : ModalVm
             r.UnitChoices = choices;
             // A row whose unit the new packing no longer offers, such as the loose unit once loose
             // sale is not allowed, falls back to "pack", while its typed quantity stays as it is.
-            if (!choices.Any(c => c.Id == r.Unit)) r.Unit = "pack"; // a unit that no longer applies falls back to the pack
+            if (!choices.Any(c => c.Id == r.Unit)) r.Unit = Packing.PackUnit; // a unit that no longer applies falls back to the pack
         }
         Renumber();
     }

@@ -29,7 +29,7 @@ public sealed partial class OpeningRowVm : ObservableObject {
   [ObservableProperty] private string mrp = "";
   [ObservableProperty] private string sell = "";
   [ObservableProperty] private string rack = "";
-  [ObservableProperty] private string unit = "pack";
+  [ObservableProperty] private string unit = Packing.PackUnit;
   [ObservableProperty] private List<UnitChoice> unitChoices = [];
   [ObservableProperty] private string conv = "";
 

@@ -41,11 +41,11 @@ public sealed partial class CartRow : CommunityToolkit.Mvvm.ComponentModel.Obser
     public string PcsLabel => Packing.Base;
 
     // Raised when the cashier switches unit — re-reads this row from the line.
-    public bool IsPack => Line.SoldUnit == "pack";
+    public bool IsPack => Line.SoldUnit == CymeNia.Domain.Packing.PackUnit;
     /// <summary>
     /// SoldUnit values other than "pack" or "pcs" leave both flags false.
     /// </summary>
-    public bool IsPcs => Line.SoldUnit == "pcs";
+    public bool IsPcs => Line.SoldUnit == CymeNia.Domain.Packing.Pcs;
     public string UnitLabel => Packing.Name(Line.SoldUnit);
 
     /// <summary>Qty exceeds the sellable stock.</summary>

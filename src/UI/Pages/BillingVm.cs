@@ -173,7 +173,7 @@ public sealed partial class BillingVm : PageVm, IShortcuts
         // A fresh line opens in the packet when that is what is on the shelf, loose only
         // when a few loose ones are all there is; a line already on the bill stays put
         var unit = row?.Line.SoldUnit
-            ?? (stock > 0 && stock < packing.PerPack && packing.SellsLoose ? "pcs" : "pack");
+            ?? (stock > 0 && stock < packing.PerPack && packing.SellsLoose ? Packing.Pcs : Packing.PackUnit);
         // Fits is given base units, not packs. For example, 2 packs with a factor of 10 checks 20
         // pieces against the shelf.
         if (!Selling.Fits(Books, fresh.Id, wantPacks * packing.Factor(unit), today)) { Shell.Notify($"Only {packing.Format(stock)} of {fresh.Name} in stock."); return; }
@@ -189,8 +189,8 @@ public sealed partial class BillingVm : PageVm, IShortcuts
         row.Qty += 1;
         Recalc();
     }
-    [RelayCommand] void SetPack(CartRow? row) => SetUnit(row!, "pack");
-    [RelayCommand] void SetPcs(CartRow? row) => SetUnit(row!, "pcs");
+    [RelayCommand] void SetPack(CartRow? row) => SetUnit(row!, Packing.PackUnit);
+    [RelayCommand] void SetPcs(CartRow? row) => SetUnit(row!, Packing.Pcs);
 
     void SetUnit(CartRow row, string unit)
     {
@@ -289,7 +289,7 @@ public sealed partial class BillingVm : PageVm, IShortcuts
             row.Total = Money.Fmt(lineTotal);
             row.Rate = Money.Fmt(unitRate);
             row.RateLabel = "₹" + Money.Fmt(unitRate) + "/" + packing.Name(unit);
-            row.ConvText = packing.PerPack <= 1 ? "" : unit == "pack" ? $"= {row.Qty * packing.PerPack:0.##} {packing.Base}" : $"1 {packing.Pack} = {packing.PerPack} {packing.Base}";
+            row.ConvText = packing.PerPack <= 1 ? "" : unit == Packing.PackUnit ? $"= {row.Qty * packing.PerPack:0.##} {packing.Base}" : $"1 {packing.Pack} = {packing.PerPack} {packing.Base}";
             double stock = Books.SellableStock(row.Line.Item.Id, today);
             // base through the line: the test flag must stay exactly what is committed to the
             // books at save, so a zero-qty draft line never counts as billing below zero

@@ -27,8 +27,8 @@ public sealed partial class OpeningStockVm : PageVm
     [ObservableProperty] private MedicineHit? chosen;
     [ObservableProperty] private string qty = "", batch = "", mrp = "", rate = "", error = "";
     [ObservableProperty] private DateTime? expiry;
-    [ObservableProperty] private string unit = "pack";
-    [ObservableProperty] private List<UnitChoice> unitChoices = [new("pack", "Pack")];
+    [ObservableProperty] private string unit = Packing.PackUnit;
+    [ObservableProperty] private List<UnitChoice> unitChoices = [new(Packing.PackUnit, "Pack")];
 
     [ObservableProperty] private List<OpeningEntry> entries = [];
 
@@ -52,10 +52,10 @@ public sealed partial class OpeningStockVm : PageVm
         // and offered as many levels as that text names, never more.
         var packed = value?.Item is { } item ? Packing.Of(item)
                    : value?.Master is { } m ? Packing.FromText(m.Pack, m.Form) : null;
-        UnitChoices = packed?.Choices ?? [new("pack", "Pack")];
+        UnitChoices = packed?.Choices ?? [new(Packing.PackUnit, "Pack")];
         // A new choice resets to the pack level, because the earlier unit may not exist in the new
         // packing.
-        Unit = "pack";
+        Unit = Packing.PackUnit;
         // An existing medicine brings its own MRP; a new one starts from the catalogue.
         if (value?.Item is { Mrp: > 0 } i) Mrp = i.Mrp.ToString("0.##");
         else if (value?.Master is { Mrp: > 0 } m2) Mrp = m2.Mrp.Value.ToString("0.##");

@@ -53,7 +53,7 @@ public sealed partial class BatchRowVm : ObservableObject
     [ObservableProperty] private string gst = Catalog.DefaultGstText;
     [ObservableProperty] private string mrp = "";
     [ObservableProperty] private string sell = "";
-    [ObservableProperty] private string unit = "pack";
+    [ObservableProperty] private string unit = Packing.PackUnit;
     [ObservableProperty] private List<UnitChoice> unitChoices = [];
     [ObservableProperty] private string amount = "0.00";
     [ObservableProperty] private string conv = "";
