@@ -3,7 +3,7 @@ using System.Text.Json;
 
 namespace CymeNia.Api;
 
-/// <summary>What POST /api/cashier/medicines returns.</summary>
+/// <summary>What POST /pharm/medicines returns.</summary>
 public sealed record MedicineAdded(Medicine Medicine, bool AlreadyThere);
 
 /// <summary>

@@ -32,7 +32,7 @@ public static class Print
         _ => 302.3622047244095,
     };
 
-    /// ⚡ The slip goes to the chosen printer silently — no dialog per bill.
+    /// The slip goes to the chosen printer silently — no dialog per bill.
     public static void Receipt(ShopBooks books, Invoice invoice, Shell shell)
     {
         // Any printing failure is reported through the shell and not rethrown, so the saved bill

@@ -6,8 +6,6 @@ using CymeNia.Books;
 using CymeNia.Domain;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Color = System.Windows.Media.Color;
-using RTextBox = System.Windows.Controls.TextBox;
 
 namespace CymeNia.UI.Modals;
 

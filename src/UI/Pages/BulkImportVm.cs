@@ -11,8 +11,7 @@ using Microsoft.Win32;
 
 namespace CymeNia.UI.Pages;
 
-// UI.11m — bulk import step 3, step 5 (build pass 17). A format the owner fills
-// where a delete cannot reach — Excel — matched against the catalogue the same
+// Bulk import: a file the owner fills in Excel, matched against the catalogue the same
 // way the import modal matches one row. Valid rows bring their pack, MRP,
 // manufacturer, GST and cost with them; rows missing a name, a price or a pack
 // are shown by row number and left out. One dialog, one remote write.
@@ -67,10 +66,10 @@ public sealed partial class BulkImportVm : PageVm
         catch (IOException ex) { Shell.ShowMessage("Could not read the file", ex.Message + "\nClose it in Excel and try again."); }
     }
 
-    // UI.11n — stock comes along (step 5). Each valid row is put in the master
+    // Stock comes along. Each valid row is put in the master
     // exactly as the import modal would, then its batch is bought: a new item's
     // stock is its opening batch; an existing one's lands in the invoice. One
-    // change, one Shell.SaveAsync, so the whole import is one Supabase mutation.
+    // change, one Shell.SaveAsync, so the whole import is one save on the server.
     [RelayCommand]
     private async Task Import()
     {
@@ -99,7 +98,7 @@ public sealed partial class BulkImportVm : PageVm
                 r.Packing().Stamp(item);                // packing + factor exactly as a purchase would fabricate them
                 var saved = await MedicineStockVm.PutInMaster(Shell, item);
 
-                // ONE gesture → ONE master row (build pass 18). When this save's
+                // One file row, one master row. When this save's
                 // apply finished at the server first, the pull the change carried
                 // replaced the local pending row under a fresh server id, so
                 // `saved` is that row: re-key from the duplicate to it.

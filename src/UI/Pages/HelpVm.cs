@@ -21,8 +21,7 @@ public sealed partial class HelpVm : PageVm
     [RelayCommand]
     private void Call()
     {
-        // Phone is empty, so this early return always runs and the clipboard and wa.me lines below
-        // are never reached.
+        // While no Phone is published, this points to the support mail instead.
         if (Phone.Length == 0) { Shell.Notify($"No support phone number is published yet — please email {Mail}."); return; }
         Clipboard.SetText(Phone);
         Shell.Notify($"{Phone} copied — call us from your phone");

@@ -2,7 +2,7 @@ using System.Windows.Controls;
 
 namespace CymeNia.UI.Pages;
 
-// UI.15k — the printer setup screen (review item 6): choose the receipt printer,
+// The printer setup screen: choose the receipt printer,
 // the paper and what prints, and print a sample receipt on it.
 public partial class PrinterView : UserControl
 {

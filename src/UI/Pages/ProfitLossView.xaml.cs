@@ -2,7 +2,7 @@ using System.Windows.Controls;
 
 namespace CymeNia.UI.Pages;
 
-// UI.15k — the profit & loss card (review item 11): revenue, cost of sales,
+// The profit & loss card: revenue, cost of sales,
 // gross profit, expenses, net profit and margin for the chosen period.
 public partial class ProfitLossView : UserControl
 {

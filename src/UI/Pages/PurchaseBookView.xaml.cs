@@ -2,7 +2,7 @@ using System.Windows.Controls;
 
 namespace CymeNia.UI.Pages;
 
-// UI.15k — the purchase book page (review item 11): one row per purchase
+// The purchase book page: one row per purchase
 // with its supplier, bill, date, line count, amount and payment status, and
 // the suppliers with what is due to each.
 public partial class PurchaseBookView : UserControl

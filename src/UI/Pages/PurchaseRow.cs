@@ -2,7 +2,7 @@ using CymeNia.Books;
 
 namespace CymeNia.UI.Pages;
 
-// One buying row, exactly as the page lists it (UI.6): the bill, the supplier,
+// One buying row, exactly as the page lists it: the bill, the supplier,
 // the dates, the line count and what was paid. `Purchase` is carried along,
 // `Fresh` marks a new row, and `StatusBg` / `StatusColor` colour the status chip.
 public sealed record PurchaseRow(
