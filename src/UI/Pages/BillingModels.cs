@@ -56,13 +56,12 @@ public sealed partial class CartRow : CommunityToolkit.Mvvm.ComponentModel.Obser
     [ObservableProperty] string rateLabel = "";
     [ObservableProperty] string convText = "";
     [ObservableProperty] string stockLeft = "";
-    [ObservableProperty]
-    string            overText = "";
+    [ObservableProperty] string overText = "";
     /// <summary>
     /// Over is computed from OverText and has no backing field, so the toolkit raises no change for
     /// it; this hook raises it whenever OverText changes, or the warning binding would go stale.
     /// </summary>
-    partial void      OnOverTextChanged(string value) => OnPropertyChanged(nameof(Over));
+    partial void OnOverTextChanged(string value) => OnPropertyChanged(nameof(Over));
 
     /// <summary>Re-raise the unit-dependent bindings after the cashier flips
     /// pack/loose; the owner refreshes the row-derived fields separately.</summary>

@@ -9,12 +9,12 @@ using CommunityToolkit.Mvvm.ComponentModel;
 public sealed partial class GroupVm : ObservableObject
 {
     [ObservableProperty] private int sno;
-	[ObservableProperty] private string rack = "", total = "0.00", batchLabel = "";
-	/// <summary>
-	/// Batches is get-only and set to an empty collection at construction, so bindings keep one
-	/// instance; callers change its contents rather than replace it.
-	/// </summary>
-	public ObservableCollection<BatchRowVm> Batches { get; } = [];
+    [ObservableProperty] private string rack = "", total = "0.00", batchLabel = "";
+    /// <summary>
+    /// Batches is get-only and set to an empty collection at construction, so bindings keep one
+    /// instance; callers change its contents rather than replace it.
+    /// </summary>
+    public ObservableCollection<BatchRowVm> Batches { get; } = [];
     /// <summary>
     /// Group is required, so every row gets one at creation, and Item, Name and Packing read
     /// through it.
